@@ -267,13 +267,13 @@ namespace InteractiveSurfaceDetectionSoftware
             
         public void Dispose()
         {
-            // Teardown order: wait for the loop thread, stop the streams, dispose the reader, then
-            // the stream set, and terminate the context last.
-            _ReaderThread.Join();
+            // Teardown order: stop the streams, dispose the reader, which ends the loop thread, wait
+            // for that thread, then dispose the stream set, and terminate the context last.
             StopStreamNoThrow(_ColorReader, "_ColorReader");
             StopStreamNoThrow(_DepthReader, "_DepthReader");
 
             SafeDispose(_Reader, "_Reader");
+            _ReaderThread.Join();
             SafeDispose(_StreamSet, "_StreamSet");
             Context.Terminate();
         }

@@ -34,7 +34,16 @@ namespace InteractiveSurfaceDetectionSoftware
             while(true)
             {
                 _Listner.Start();
-                TcpClient client = _Listner.AcceptTcpClient();
+                TcpClient client;
+                try
+                {
+                    client = _Listner.AcceptTcpClient();
+                }
+                catch (SocketException)
+                {
+                    // Close stops the listener, which ends the wait for a client and this thread.
+                    return;
+                }
                 lock (_Clients)
                 {
                     _Clients.Add(client);
@@ -122,8 +131,8 @@ namespace InteractiveSurfaceDetectionSoftware
 
         public void Close()
         {
-            ListningThread.Join();
             _Listner.Stop();
+            ListningThread.Join();
             foreach(TcpClient client in _Clients)
             {                
                 client.Close();

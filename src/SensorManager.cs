@@ -450,7 +450,7 @@ namespace InteractiveSurfaceDetectionSoftware
 
         public void Dispose()
         {
-            _Reader.Dispose();
+            _Reader?.Dispose();
         }
     }
 }

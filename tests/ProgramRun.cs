@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -34,6 +35,11 @@ namespace InteractiveSurfaceDetectionSoftware
             }
         }
 
+        /// <summary>
+        /// What the program wrote to its standard error.
+        /// </summary>
+        public string Errors { get; private set; } = "";
+
         public string Frames
         {
             get { return Path.Combine(Folder, "frames"); }
@@ -56,10 +62,13 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
+                RedirectStandardError = true,
             };
             start.EnvironmentVariables["SENSOR_STUB"] = sensor;
             start.EnvironmentVariables["SENSOR_STUB_FRAMES"] = Frames;
             _Process = Process.Start(start);
+            _Process.ErrorDataReceived += (sender, e) => Errors += e.Data + "\n";
+            _Process.BeginErrorReadLine();
             var accept = _GuiListener.AcceptSocketAsync();
             if (!accept.Wait(20000)) throw new TimeoutException("The program did not connect to the control GUI.");
             _Gui = accept.Result;
@@ -121,6 +130,87 @@ namespace InteractiveSurfaceDetectionSoftware
                 File.WriteAllBytes(Path.Combine(Frames, name + i.ToString("000") + ".raw"), bytes);
             }
         }
+
+        /// <summary>
+        /// The window of the program's form: the one top-level window shown beside the root.
+        /// </summary>
+        public string Window
+        {
+            get
+            {
+                Stopwatch clock = Stopwatch.StartNew();
+                string[] windows;
+                while ((windows = Xdotool("search --maxdepth 1 --onlyvisible --name .*").Split('\n')).Length < 2)
+                {
+                    if (clock.ElapsedMilliseconds > 15000) throw new TimeoutException("The window did not open.");
+                }
+                return windows.Last();
+            }
+        }
+
+        /// <summary>
+        /// Closes the window as a window manager does: a WM_DELETE_WINDOW message.
+        /// </summary>
+        public void CloseWindow()
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            XClientMessageEvent close = new XClientMessageEvent
+            {
+                type = 33,
+                window = new IntPtr(long.Parse(Window)),
+                message_type = XInternAtom(display, "WM_PROTOCOLS", false),
+                format = 32,
+                data0 = XInternAtom(display, "WM_DELETE_WINDOW", false),
+            };
+            XSendEvent(display, close.window, false, IntPtr.Zero, ref close);
+            XCloseDisplay(display);
+        }
+
+        public bool WaitForExit(int timeout)
+        {
+            return _Process.WaitForExit(timeout);
+        }
+
+        public int ExitCode
+        {
+            get { return _Process.ExitCode; }
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process xdotool = Process.Start(start))
+            {
+                string output = xdotool.StandardOutput.ReadToEnd().Trim();
+                xdotool.WaitForExit();
+                return output;
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct XClientMessageEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public int send_event;
+            public IntPtr display;
+            public IntPtr window;
+            public IntPtr message_type;
+            public int format;
+            public IntPtr data0, data1, data2, data3, data4;
+        }
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XClientMessageEvent e);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
 
         public void Stop()
         {
