@@ -108,6 +108,8 @@ namespace InteractiveSurfaceDetectionSoftware
                                 bytes.AddRange(BitConverter.GetBytes(((float)blobs[i].Width / (float)(Settings.DEPTHFRAMEHEIGHT / 3 * 4))));
                                 bytes.AddRange(BitConverter.GetBytes(((float)blobs[i].Height / (float)(Settings.DEPTHFRAMEHEIGHT)) ));
                             }
+                            // The count byte tells the records that follow, without the skipped ones.
+                            bytes[3] = (byte)((bytes.Count - 4) / 20);
                             _SendDone = false;
                             client.Client.BeginSend(bytes.ToArray(), 0, bytes.Count, SocketFlags.None, new AsyncCallback(SendCallback), client);
                         }

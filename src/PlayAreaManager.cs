@@ -52,8 +52,8 @@ namespace InteractiveSurfaceDetectionSoftware
 
             PlayAreaDataContainer data = new PlayAreaDataContainer();
 
-            // If the saved file fails to load, it is deleted, so the next start runs uncalibrated
-            // instead of failing again.
+            // If the saved file fails to load, it is deleted, and this start runs uncalibrated as
+            // when no file exists.
             try
             {
                 XmlPersister.Load(string.Empty, "PlayArea", ref data);
@@ -64,6 +64,7 @@ namespace InteractiveSurfaceDetectionSoftware
                 string delPath = currentPath + System.IO.Path.DirectorySeparatorChar + "PlayArea.xml";
 
                 System.IO.File.Delete(delPath);
+                data = null;
             }
 
             // If nothing was loaded, the arrays start empty and Callibrate is not run, so

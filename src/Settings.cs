@@ -132,8 +132,7 @@ namespace InteractiveSurfaceDetectionSoftware
         }
         public static short CALOUTPUTPORT
         {
-            // Reads TcpOutputPort, while the setter writes CallibrationOutputPort.
-            get => GetInstance().TcpOutputPort;
+            get => (short)GetInstance().CallibrationOutputPort;
             set
             {
                 GetInstance().CallibrationOutputPort = value;

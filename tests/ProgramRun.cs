@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -113,6 +114,24 @@ namespace InteractiveSurfaceDetectionSoftware
                 int read = _Gui.Receive(buffer);
                 if (read == 0) return null;
                 _GuiBytes.AddRange(buffer.Take(read));
+            }
+        }
+
+        /// <summary>
+        /// Connects to a server of the program's, waiting for it to listen.
+        /// </summary>
+        public static TcpClient Connect(int port)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return new TcpClient("127.0.0.1", port);
+                }
+                catch (SocketException) when (attempt < 100)
+                {
+                    Thread.Sleep(100);
+                }
             }
         }
 

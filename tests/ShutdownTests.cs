@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -31,30 +30,12 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             SensorManager sensor = new SensorManager();
             DataOutput output = new DataOutput();
-            Connect(Settings.TCPOUTPUTPORT).Close();
+            ProgramRun.Connect(Settings.TCPOUTPUTPORT).Close();
 
             sensor.Dispose();
             Assert.True(Task.Run(() => output.Close()).Wait(5000));
 
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", Settings.TCPOUTPUTPORT));
-        }
-
-        /// <summary>
-        /// Connects to a server of the program's, waiting for it to listen.
-        /// </summary>
-        internal static TcpClient Connect(int port)
-        {
-            for (int attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    return new TcpClient("127.0.0.1", port);
-                }
-                catch (SocketException) when (attempt < 100)
-                {
-                    Thread.Sleep(100);
-                }
-            }
         }
     }
 }
