@@ -221,6 +221,8 @@ namespace InteractiveSurfaceDetectionSoftware
                         _PreviousColourFrameID = colorFrame.FrameIndex;
 
                         colorFrame.CopyData(ref _ColourBuffer);
+                        // An RGB frame into a BGR bitmap in memory: each pixel's bytes are reversed.
+                        for (int i = 0; i < _ColourBuffer.Length; i += 3) Array.Reverse(_ColourBuffer, i, 3);
 
                         // The whole buffer is copied in one go, which needs a stride of exactly
                         // width * 3. For 640 pixels that is 1920 bytes, already a multiple of 4,
@@ -254,6 +256,8 @@ namespace InteractiveSurfaceDetectionSoftware
                     _PreviousColourFrameID = colorFrame.FrameIndex;
 
                     colorFrame.CopyData(ref _ColourBuffer);
+                    // An RGB frame into a BGR bitmap in memory: each pixel's bytes are reversed.
+                    for (int i = 0; i < _ColourBuffer.Length; i += 3) Array.Reverse(_ColourBuffer, i, 3);
 
                     BitmapData bitmapData = image.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, image.PixelFormat);
                     System.Runtime.InteropServices.Marshal.Copy(_ColourBuffer, 0, bitmapData.Scan0, _ColourBuffer.Length);

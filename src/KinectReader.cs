@@ -42,7 +42,7 @@ namespace InteractiveSurfaceDetectionSoftware
             if (this._ActiveKinect != null)
             {
                 _DepthBuffer = new ushort[Settings.DEPTHFRAMEWIDTH * Settings.DEPTHFRAMEHEIGHT];
-                // The colour buffer holds 4 bytes per pixel, as needed for RGBA conversion.
+                // The colour buffer holds 4 bytes per pixel, as needed for BGRA conversion.
                 _ColourBuffer = new byte[Settings.COLOURFRAMEWIDTH * Settings.COLOURFRAMEHEIGHT * 4];
                 StartReadingDepth();
             }
@@ -137,7 +137,7 @@ namespace InteractiveSurfaceDetectionSoftware
 
             using (frame)
             {
-                frame.CopyConvertedFrameDataToArray(_ColourBuffer, ColorImageFormat.Rgba);
+                frame.CopyConvertedFrameDataToArray(_ColourBuffer, ColorImageFormat.Bgra);
             }
 
             BitmapData bmpData = image.LockBits(rect, ImageLockMode.ReadWrite, image.PixelFormat);
@@ -167,7 +167,7 @@ namespace InteractiveSurfaceDetectionSoftware
 
             using (frame)
             {
-                frame.CopyConvertedFrameDataToArray(_ColourBuffer, ColorImageFormat.Rgba);
+                frame.CopyConvertedFrameDataToArray(_ColourBuffer, ColorImageFormat.Bgra);
             }
 
             BitmapData bmpData = image.LockBits(rect, ImageLockMode.ReadWrite, image.PixelFormat);

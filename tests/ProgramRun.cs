@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -135,6 +136,102 @@ namespace InteractiveSurfaceDetectionSoftware
             }
         }
 
+        public static Size DepthSize(string sensor)
+        {
+            return sensor == "astra" ? new Size(640, 480) : new Size(512, 424);
+        }
+
+        public static Size ColourSize(string sensor)
+        {
+            return sensor == "astra" ? new Size(640, 480) : new Size(1920, 1080);
+        }
+
+        /// <summary>
+        /// Frames of a flat wall at 2000 mm (a), then a 30x30 touch at 1880 mm in the middle (b),
+        /// then a 4x4 one, smaller than MinimalObjectSize, at a quarter of the width and height
+        /// (c); and one red colour frame.
+        /// </summary>
+        public void WriteWallAndTouches(string sensor)
+        {
+            Size size = DepthSize(sensor);
+            WriteDepthFrames("a", 35, size.Width, size.Height, (x, y) => 2000);
+            WriteDepthFrames("b", 35, size.Width, size.Height, (x, y) => Math.Abs(x - size.Width / 2) < 15 && Math.Abs(y - size.Height / 2) < 15 ? (ushort)1880 : (ushort)2000);
+            WriteDepthFrames("c", 35, size.Width, size.Height, (x, y) => Math.Abs(x - size.Width / 4) < 2 && Math.Abs(y - size.Height / 4) < 2 ? (ushort)1880 : (ushort)2000);
+            using (Bitmap red = new Bitmap(64, 48))
+            {
+                using (Graphics graphics = Graphics.FromImage(red)) graphics.Clear(Color.Red);
+                red.Save(Path.Combine(Frames, "colour.png"));
+            }
+        }
+
+        /// <summary>
+        /// Reads one message of the blob output: per blob, its ID, x, y, width and height.
+        /// </summary>
+        public static List<float[]> ReadBlobs(Stream output)
+        {
+            byte[] head = ReadExactly(output, 4);
+            byte[] records = ReadExactly(output, head[3] * 20);
+            return Enumerable.Range(0, head[3]).Select(i => new float[]
+            {
+                BitConverter.ToInt32(records, i * 20), BitConverter.ToSingle(records, i * 20 + 4), BitConverter.ToSingle(records, i * 20 + 8),
+                BitConverter.ToSingle(records, i * 20 + 12), BitConverter.ToSingle(records, i * 20 + 16),
+            }).ToList();
+        }
+
+        /// <summary>
+        /// Reads one frame of the frame viewer output: an 8-byte length and a PNG.
+        /// </summary>
+        public static Bitmap ReadFrame(Stream viewer)
+        {
+            long length = BitConverter.ToInt64(ReadExactly(viewer, 8), 0);
+            return new Bitmap(new MemoryStream(ReadExactly(viewer, (int)length)));
+        }
+
+        /// <summary>
+        /// Whether any pixel of the frame has a colour that fits.
+        /// </summary>
+        public static bool Shows(Bitmap frame, Func<Color, bool> fits)
+        {
+            using (Bitmap argb = new Bitmap(frame))
+            {
+                BitmapData data = argb.LockBits(new Rectangle(Point.Empty, argb.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                byte[] bytes = new byte[data.Stride * data.Height];
+                Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
+                argb.UnlockBits(data);
+                for (int i = 0; i < bytes.Length; i += 4)
+                {
+                    if (fits(Color.FromArgb(bytes[i + 2], bytes[i + 1], bytes[i]))) return true;
+                }
+                return false;
+            }
+        }
+
+        private static byte[] ReadExactly(Stream stream, int count)
+        {
+            byte[] bytes = new byte[count];
+            for (int read = 0; read < count; )
+            {
+                int got = stream.Read(bytes, read, count - read);
+                if (got == 0) throw new EndOfStreamException();
+                read += got;
+            }
+            return bytes;
+        }
+
+        /// <summary>
+        /// Waits for the file of that name beside the program to hold the content.
+        /// </summary>
+        public bool WaitForFile(string name, string content)
+        {
+            string file = Path.Combine(Folder, name);
+            for (int attempt = 0; attempt < 200; attempt++)
+            {
+                if (File.Exists(file) && File.ReadAllText(file).Contains(content)) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
         public void WriteDepthFrames(string name, int count, int width, int height, Func<int, int, ushort> depth)
         {
             byte[] bytes = new byte[width * height * 2];
@@ -165,6 +262,41 @@ namespace InteractiveSurfaceDetectionSoftware
                 }
                 return windows.Last();
             }
+        }
+
+        /// <summary>
+        /// Presses a key with the pointer over the window, which gives it the keyboard.
+        /// </summary>
+        public void Key(string key)
+        {
+            Xdotool("mousemove --window " + Window + " 20 60");
+            Xdotool("key " + key);
+            Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// Clicks at x, y in the window.
+        /// </summary>
+        public void Click(int x, int y)
+        {
+            Xdotool("mousemove --window " + Window + " " + x + " " + y);
+            Thread.Sleep(200);
+            Xdotool("click 1");
+            Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// Clicks on the control that shows this text, then presses key when one is given. Of
+        /// several, the first made: the settings panel's come before the frame counters.
+        /// </summary>
+        public void Use(string text, string key = null)
+        {
+            string control = Xdotool("search --onlyvisible --name ^" + text + "$").Split('\n').OrderBy(long.Parse).First();
+            Xdotool("mousemove --window " + control + " 5 5");
+            Thread.Sleep(200);
+            Xdotool("click 1");
+            if (key != null) Xdotool("key " + key);
+            Thread.Sleep(300);
         }
 
         /// <summary>
