@@ -147,6 +147,17 @@ namespace InteractiveSurfaceDetectionSoftware
         }
 
         /// <summary>
+        /// Starts the program on the frames of WriteWallAndTouches and waits for the control GUI
+        /// to hear that the base depth is captured.
+        /// </summary>
+        public void StartOnWall(string sensor)
+        {
+            WriteWallAndTouches(sensor);
+            Start(sensor);
+            if (!WaitForGui(0x03, 0x03)) throw new TimeoutException("No base depth was captured.");
+        }
+
+        /// <summary>
         /// Frames of a flat wall at 2000 mm (a), then a 30x30 touch at 1880 mm in the middle (b),
         /// then a 4x4 one, smaller than MinimalObjectSize, at a quarter of the width and height
         /// (c); and one red colour frame.

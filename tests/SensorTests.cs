@@ -22,9 +22,7 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             using (ProgramRun program = new ProgramRun())
             {
-                program.WriteWallAndTouches("kinect");
-                program.Start("kinect");
-                Assert.True(program.WaitForGui(0x03, 0x03));
+                program.StartOnWall("kinect");
                 Assert.True(program.WaitForFile("BaseDepth.xml", "<unsignedShort>2000</unsignedShort>"));
                 Assert.True(program.WaitForFile("BaseDepth.xml", BaseDepthSaved));
 
@@ -45,9 +43,7 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             using (ProgramRun program = new ProgramRun())
             {
-                program.WriteWallAndTouches(sensor);
-                program.Start(sensor);
-                Assert.True(program.WaitForGui(0x03, 0x03));
+                program.StartOnWall(sensor);
                 Assert.True(program.WaitForFile("BaseDepth.xml", BaseDepthSaved));
 
                 List<List<float[]>> messages;
@@ -70,9 +66,7 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             using (ProgramRun program = new ProgramRun())
             {
-                program.WriteWallAndTouches("kinect");
-                program.Start("kinect");
-                Assert.True(program.WaitForGui(0x03, 0x03));
+                program.StartOnWall("kinect");
                 Assert.True(program.WaitForFile("BaseDepth.xml", BaseDepthSaved));
 
                 program.Key("r");
@@ -90,9 +84,7 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             using (ProgramRun program = new ProgramRun())
             {
-                program.WriteWallAndTouches(sensor);
-                program.Start(sensor);
-                Assert.True(program.WaitForGui(0x03, 0x03));
+                program.StartOnWall(sensor);
                 using (TcpClient viewer = ProgramRun.Connect(2247))
                 {
                     viewer.ReceiveTimeout = 3000;
@@ -124,9 +116,7 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             using (ProgramRun program = new ProgramRun())
             {
-                program.WriteWallAndTouches(sensor);
-                program.Start(sensor);
-                Assert.True(program.WaitForGui(0x03, 0x03));
+                program.StartOnWall(sensor);
 
                 Size colour = ProgramRun.ColourSize(sensor);
                 using (TcpClient viewer = ProgramRun.Connect(2247))
