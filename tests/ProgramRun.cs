@@ -119,7 +119,7 @@ namespace InteractiveSurfaceDetectionSoftware
         }
 
         /// <summary>
-        /// Connects to a server of the program's, waiting for it to listen.
+        /// Connects to a server of the program's, waiting for it to listen; a read waits 10 s.
         /// </summary>
         public static TcpClient Connect(int port)
         {
@@ -127,7 +127,7 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 try
                 {
-                    return new TcpClient("127.0.0.1", port);
+                    return new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 };
                 }
                 catch (SocketException) when (attempt < 100)
                 {
@@ -243,7 +243,7 @@ namespace InteractiveSurfaceDetectionSoftware
             return false;
         }
 
-        public void WriteDepthFrames(string name, int count, int width, int height, Func<int, int, ushort> depth)
+        private void WriteDepthFrames(string name, int count, int width, int height, Func<int, int, ushort> depth)
         {
             byte[] bytes = new byte[width * height * 2];
             for (int i = 0; i < width * height; i++)
@@ -331,11 +331,6 @@ namespace InteractiveSurfaceDetectionSoftware
         public bool WaitForExit(int timeout)
         {
             return _Process.WaitForExit(timeout);
-        }
-
-        public int ExitCode
-        {
-            get { return _Process.ExitCode; }
         }
 
         private static string Xdotool(string arguments)

@@ -30,7 +30,7 @@ namespace InteractiveSurfaceDetectionSoftware
 
                 using (TcpClient output = ProgramRun.Connect(3000))
                 {
-                    while (ProgramRun.ReadBlobs(output.GetStream()).Count != 1) { }
+                    Assert.Contains(Enumerable.Range(0, 200).Select(i => ProgramRun.ReadBlobs(output.GetStream())), blobs => blobs.Count == 1);
                 }
                 Assert.Null(program.ReceiveGui(new byte[] { 0x03, 0x03 }, 1000));
             }
@@ -148,7 +148,6 @@ namespace InteractiveSurfaceDetectionSoftware
                 program.Key("c");
                 using (TcpClient output = ProgramRun.Connect(3000))
                 {
-                    output.ReceiveTimeout = 5000;
                     ProgramRun.ReadBlobs(output.GetStream());
                 }
 

@@ -1,5 +1,5 @@
 using System.Net.Sockets;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace InteractiveSurfaceDetectionSoftware
@@ -33,7 +33,9 @@ namespace InteractiveSurfaceDetectionSoftware
             ProgramRun.Connect(Settings.TCPOUTPUTPORT).Close();
 
             sensor.Dispose();
-            Assert.True(Task.Run(() => output.Close()).Wait(5000));
+            Thread closing = new Thread(output.Close);
+            closing.Start();
+            Assert.True(closing.Join(5000));
 
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", Settings.TCPOUTPUTPORT));
         }
