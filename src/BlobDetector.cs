@@ -158,7 +158,7 @@ namespace InteractiveSurfaceDetectionSoftware
             // One pass: each queued pixel seeds a blob and attaches only its four direct
             // neighbours. Where a neighbour already belongs to another blob, the current blob is
             // folded into that one.
-            while (!e.Cancel && pixelQue.Count > 0)
+            while (!_BlobDetectorWorker.CancellationPending && pixelQue.Count > 0)
             {
                 
                 Pixel p = pixelQue[0];
@@ -261,8 +261,9 @@ namespace InteractiveSurfaceDetectionSoftware
                     }
                 }
             }
-            if (e.Cancel)
+            if (_BlobDetectorWorker.CancellationPending)
             {
+                e.Cancel = true;
                 e.Result = new List<Blob>();
                 return;
             }
@@ -318,11 +319,13 @@ namespace InteractiveSurfaceDetectionSoftware
         public void DoneDetectingBlobs(object sender,RunWorkerCompletedEventArgs e)
         {
             _Watchdog.Stop();
-            // A cancelled run forwards no result, so the controller gets no blobs for that frame.
+            // A cancelled run forwards an empty list, so the controller gets no blobs for that frame
+            // and takes the next one.
             if (e.Cancelled)
             {
                 InteractiveSurfaceController.Instance.SendFeedback("Blob detecting timed out.", MessageTypes.WARNING);
                 InteractiveSurfaceController.Instance.SendFeedback("The smartwall is possibly miscallibrated, if you moved the system please re-callibrate.", MessageTypes.INFO);
+                InteractiveSurfaceController.Instance.DepthFrameProcessed(new List<Blob>());
                 return;
             }
             List<Blob> temp = (List<Blob>)e.Result;

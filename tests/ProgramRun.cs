@@ -243,7 +243,7 @@ namespace InteractiveSurfaceDetectionSoftware
             return false;
         }
 
-        private void WriteDepthFrames(string name, int count, int width, int height, Func<int, int, ushort> depth)
+        public void WriteDepthFrames(string name, int count, int width, int height, Func<int, int, ushort> depth)
         {
             byte[] bytes = new byte[width * height * 2];
             for (int i = 0; i < width * height; i++)

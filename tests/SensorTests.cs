@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -58,6 +59,26 @@ namespace InteractiveSurfaceDetectionSoftware
                 Assert.Contains(messages, blobs => blobs.Count == 0);
                 Assert.Contains(messages, blobs => blobs.Count == 1 && Math.Abs(blobs[0][1] - middle) < 0.03 && Math.Abs(blobs[0][2] - 0.5) < 0.03);
                 Assert.All(messages, blobs => Assert.True(blobs.Count <= 1 && blobs.All(blob => blob[1] > middle - 0.1)));
+            }
+        }
+
+        [Fact]
+        public void A_touch_too_large_to_group_in_time_is_reported_and_detection_goes_on()
+        {
+            using (ProgramRun program = new ProgramRun())
+            {
+                program.WriteDepthFrames("a", 60, 512, 424, (x, y) => 2000);
+                program.WriteDepthFrames("b", 30, 512, 424, (x, y) => x < 200 && y < 200 ? (ushort)1880 : (ushort)2000);
+                program.Start("kinect");
+                Assert.True(program.WaitForGui(0x03, 0x03));
+
+                string message = "Blob detecting timed out.";
+                Assert.True(program.WaitForGui(new byte[] { 0x00, (byte)message.Length }.Concat(Encoding.ASCII.GetBytes(message)).ToArray()));
+                Assert.True(program.WaitForGui(0x03, 0x03));
+                using (TcpClient output = ProgramRun.Connect(3000))
+                {
+                    ProgramRun.ReadBlobs(output.GetStream());
+                }
             }
         }
 
