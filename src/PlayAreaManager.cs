@@ -245,6 +245,8 @@ namespace InteractiveSurfaceDetectionSoftware
             _Callibrated = false;
             InteractiveSurfaceController.Instance.PlayAreaCallibrationStatus();
 
+            // The next point begins a new set of corners.
+            CallibrationTracker = 0;
             _CornersInImage = new Point[4];
             _CornersInDepth = new Point[4];
             _OuterBounds = new Point[2];

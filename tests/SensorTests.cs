@@ -147,6 +147,12 @@ namespace InteractiveSurfaceDetectionSoftware
                     Assert.Equal(colour, frame.Size);
                     Assert.Equal(Color.Red.ToArgb(), frame.GetPixel(colour.Width / 2, colour.Height / 2).ToArgb());
                 }
+                // Two corners, then the control GUI clears the play area: the clicks begin anew.
+                program.Click(500, 500);
+                program.Click(700, 300);
+                program.SendGui(0x05);
+                Assert.True(program.WaitForGui(0x04, 0x00));
+                Assert.True(program.WaitForGui(0x04, 0x00));
                 program.Click(200, 200);
                 // Within CallibratorMargen of the first corner: it moves that corner.
                 program.Click(260, 260);
