@@ -173,6 +173,7 @@ namespace InteractiveSurfaceDetectionSoftware
             }
             catch (AstraException EX)
             {
+                Debug.WriteLine($"Reading stopped: {EX.Message}");
             }
         }
 
@@ -199,15 +200,15 @@ namespace InteractiveSurfaceDetectionSoftware
                     {
                         _PreviousDepthFrameID = depthFrame.FrameIndex;
 
-                        // The cast reinterprets the `short[]` as `ushort[]` without copying. The
-                        // handler gets this same buffer, which the next depth frame overwrites in
-                        // place.
+                        // The cast reinterprets the `short[]` as `ushort[]`. The handler gets a
+                        // copy, because the next depth frame overwrites this buffer in place.
                         depthFrame.CopyData(ref _DepthBuffer);
+                        ushort[] depth = (ushort[])(Array)_DepthBuffer.Clone();
                         // A new frame is dropped while the controller is still processing the
                         // previous one.
                         if(!InteractiveSurfaceController.Instance.IsProcessingFrame())
                             InteractiveSurfaceController.MainThread.BeginInvoke(
-                                System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnNewDepthFrame((ushort[])(Array)_DepthBuffer)));
+                                System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnNewDepthFrame(depth)));
                     }
                 }
             }
@@ -251,8 +252,8 @@ namespace InteractiveSurfaceDetectionSoftware
 
                 if(colorFrame != null)
                 {
-                    // There is no `FrameIndex` check here, and `_ReadingType` stays 3, so every
-                    // colour frame handled in this mode is saved again.
+                    // There is no `FrameIndex` check here. Reading returns to depth after this one
+                    // frame.
                     _PreviousColourFrameID = colorFrame.FrameIndex;
 
                     colorFrame.CopyData(ref _ColourBuffer);
@@ -262,9 +263,11 @@ namespace InteractiveSurfaceDetectionSoftware
                     BitmapData bitmapData = image.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, image.PixelFormat);
                     System.Runtime.InteropServices.Marshal.Copy(_ColourBuffer, 0, bitmapData.Scan0, _ColourBuffer.Length);
                     image.UnlockBits(bitmapData);
-                    // The shared `image` is passed itself, not a clone.
+                    // A clone is passed, because the next colour frame rewrites `image`.
+                    Bitmap clone = (Bitmap)image.Clone();
                     InteractiveSurfaceController.MainThread.BeginInvoke(
-                        System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => CreatedCallibrationFrame((Bitmap)image)));
+                        System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => CreatedCallibrationFrame(clone)));
+                    StartReadingDepth();
                 }
             }
         }

@@ -296,11 +296,12 @@ namespace InteractiveSurfaceDetectionSoftware
             // Indexed [x, y]. A pixel stays false unless it counts as a contact.
             bool[,] processedBuffer = new bool[Settings.DEPTHFRAMEWIDTH, Settings.DEPTHFRAMEHEIGHT];
 
+            // ClearBaseDepth can set _BaseDepth to null while it is locked, so the locked array is
+            // the one read below.
+            ushort[] baseDepth = _BaseDepth;
             try
             {
-                // ClearBaseDepth can set _BaseDepth to null while it is locked. Lines below then
-                // use the new field value, not the locked array.
-                lock (_BaseDepth)
+                lock (baseDepth)
                 {
                     bool callibrated = PlayAreaManager.IsCallibrated();
                     System.Drawing.Point[] bounds = InteractiveSurfaceController.Instance.GetPlayAreaBounds();
@@ -319,23 +320,23 @@ namespace InteractiveSurfaceDetectionSoftware
                         //check if the value is CONCRATE 0!=0!
                         if (_tempDepthBuffer[I] > 0)
                         {
-                            diff = _BaseDepth[I] - _tempDepthBuffer[I];
+                            diff = baseDepth[I] - _tempDepthBuffer[I];
                             // The tolerance grows with the square of the baseline distance. With
                             // NoiseThreshold 27, the divisor is 2700. A baseline of 2000 gives
                             // (2000/2700/100)×2000+1 ≈ 15.8 mm.
                             adaptiveBrush =
-                                ((_BaseDepth[I] / thresshold) / 100) * _BaseDepth[I] + 1; //adaptive sponge!
+                                ((baseDepth[I] / thresshold) / 100) * baseDepth[I] + 1; //adaptive sponge!
 
                             //only bleed if the difference is inside logical bounds.
                             if (bleedSteps != 0 && diff < 350)
                             {
                                 if (diff > 0)
                                 {
-                                    _BaseDepth[I]--;
+                                    baseDepth[I]--;
                                 }
                                 else if (diff < 0)
                                 {
-                                    _BaseDepth[I]++;
+                                    baseDepth[I]++;
                                 }
                             }
 
@@ -401,25 +402,28 @@ namespace InteractiveSurfaceDetectionSoftware
             float thresshold = Settings.NOISETHRESHOLD * 100;
             float adaptiveBrush;
             uint potentialHit = 0;
+            // Read once, as in ProcessDepthFrame, so that a clear from another thread does not
+            // reach the loop.
+            ushort[] baseDepth = _BaseDepth;
 
             for (int I = 0; I < _tempDepthBuffer.Length; I++)
             {
-                diff = (short)(_BaseDepth[I] - _tempDepthBuffer[I]);
+                diff = (short)(baseDepth[I] - _tempDepthBuffer[I]);
 
                 //to create a much clearer image we remove some noise.
                 adaptiveBrush =
-                                ((_BaseDepth[I] / thresshold) / 100) * _BaseDepth[I] + 1; //adaptive sponge!
+                                ((baseDepth[I] / thresshold) / 100) * baseDepth[I] + 1; //adaptive sponge!
 
                 //bleed
                 if (bleed && diff < 350)
                 {
                     if (diff < 0)
                     {
-                        _BaseDepth[I]++;
+                        baseDepth[I]++;
                     }
                     else if (diff > 0)
                     {
-                        _BaseDepth[I]--;
+                        baseDepth[I]--;
                     }
                 }
 
