@@ -92,10 +92,10 @@ namespace InteractiveSurfaceDetectionSoftware
             topLeft = InteractiveSurfaceController.Instance.MapToPlayArea(topLeft);
             bottomRight = InteractiveSurfaceController.Instance.MapToPlayArea(bottomRight);
 
-            // `InsidePlayArea` becomes false only when all four mapped coordinates are out of
-            // range at once.
-            if ((topLeft.X < 0 | topLeft.X > Settings.DEPTHFRAMEWIDTH) & (topLeft.Y < 0 | topLeft.Y > Settings.DEPTHFRAMEHEIGHT) &
-                (bottomRight.X < 0 | bottomRight.X > Settings.DEPTHFRAMEWIDTH) & (bottomRight.Y < 0 | bottomRight.Y > Settings.DEPTHFRAMEHEIGHT))
+            // `InsidePlayArea` becomes false when both mapped X coordinates, or both mapped Y
+            // coordinates, are out of range.
+            if (((topLeft.X < 0 | topLeft.X > Settings.DEPTHFRAMEWIDTH) & (bottomRight.X < 0 | bottomRight.X > Settings.DEPTHFRAMEWIDTH)) |
+                ((topLeft.Y < 0 | topLeft.Y > Settings.DEPTHFRAMEHEIGHT) & (bottomRight.Y < 0 | bottomRight.Y > Settings.DEPTHFRAMEHEIGHT)))
             {
                 InsidePlayArea = false;
             }

@@ -27,7 +27,7 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 foreach (var blob in blobs)
                 {
-                    grp.DrawRectangle(new Pen(Color.Red), blob.BoundingBox);
+                    grp.DrawRectangle(Pens.Red, blob.BoundingBox);
                 }
                 grp.Flush();
             }

@@ -38,8 +38,10 @@ namespace InteractiveSurfaceDetectionSoftware
                 }
 
                 //serialize into the file stream, dispose the file stream
-                serializer.Serialize(file, item);
-                file.Dispose();
+                using (file)
+                {
+                    serializer.Serialize(file, item);
+                }
             }
             catch (UnauthorizedAccessException)
             {
