@@ -26,7 +26,9 @@ namespace InteractiveSurfaceDetectionSoftware
 
         private void IncomingConnection(IAsyncResult ar)
         {
+            TcpClient previous = _OutputSocket;
             _OutputSocket = _Listner.EndAcceptTcpClient(ar);
+            previous?.Close();
             lock (_SafetLock)
             {
                 _Sending = false;
@@ -70,7 +72,10 @@ namespace InteractiveSurfaceDetectionSoftware
                                 {
                                     _Sending = true;
                                 }
-                                _OutputSocket.Client.BeginSend(buffer.ToArray(), 0, buffer.Count, SocketFlags.None, DoneSending, buffer);
+                                // The socket goes with the send, so that it ends there when a new viewer has
+                                // replaced this one meanwhile.
+                                Socket socket = _OutputSocket.Client;
+                                socket.BeginSend(buffer.ToArray(), 0, buffer.Count, SocketFlags.None, DoneSending, socket);
                             }
                             catch (SocketException)
                             {
@@ -96,10 +101,14 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             try
             {
-                _OutputSocket.Client.EndSend(ar);
+                ((Socket)ar.AsyncState).EndSend(ar);
             }
             catch (SocketException)
             {
+            }
+            catch (ObjectDisposedException)
+            {
+                // The viewer was replaced, and its socket closed, while this send was pending.
             }
 
             lock (_SafetLock)

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -181,6 +184,43 @@ namespace InteractiveSurfaceDetectionSoftware
                 program.Start(sensor);
                 program.SendGui(0x08);
                 Assert.True(program.WaitForGui(0x04, 0x01));
+            }
+        }
+
+        [Fact]
+        public void A_viewer_that_connects_while_a_frame_is_sent_to_another_gets_the_next_frames()
+        {
+            using (ProgramRun program = new ProgramRun())
+            {
+                program.WriteWallAndTouches("kinect");
+                // Noise, so that each frame's PNG is larger than the first viewer's connection holds.
+                using (Bitmap noise = new Bitmap(1920, 1080, PixelFormat.Format32bppArgb))
+                {
+                    BitmapData data = noise.LockBits(new Rectangle(0, 0, 1920, 1080), ImageLockMode.WriteOnly, noise.PixelFormat);
+                    byte[] bytes = new byte[data.Stride * data.Height];
+                    new Random(1).NextBytes(bytes);
+                    Marshal.Copy(bytes, 0, data.Scan0, bytes.Length);
+                    noise.UnlockBits(data);
+                    noise.Save(Path.Combine(program.Frames, "colour.png"));
+                }
+                program.Start("kinect");
+                Assert.True(program.WaitForGui(0x03, 0x03));
+
+                using (TcpClient first = new TcpClient { ReceiveBufferSize = 4096 })
+                {
+                    first.Connect("127.0.0.1", 2247);
+                    program.Key("c");
+                    Thread.Sleep(3000);
+                    using (TcpClient second = ProgramRun.Connect(2247))
+                    {
+                        first.Client.LingerState = new LingerOption(true, 0);
+                        first.Close();
+                        Thread.Sleep(1000);
+
+                        Assert.Equal(new Size(1920, 1080), ProgramRun.ReadFrame(second.GetStream()).Size);
+                    }
+                }
+                Assert.False(program.HasExited);
             }
         }
 
