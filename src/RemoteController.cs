@@ -36,6 +36,14 @@ namespace InteractiveSurfaceDetectionSoftware
                 // A failed connection is swallowed. No receive loop starts, and no reconnect is
                 // attempted here.
                 _RemoteController.EndConnect(result);
+                // Messages queued before the connection was made go out now.
+                lock (MessageQueue)
+                {
+                    if (!sending && MessageQueue.Count > 0)
+                    {
+                        SendData(MessageQueue.Dequeue());
+                    }
+                }
 
                 AsyncSocketStateContainer remoteState = new AsyncSocketStateContainer();
                 _RemoteController.Client.BeginReceive(remoteState.Buffer, 0, remoteState.Buffer.Length, SocketFlags.None, RecieveMessage, remoteState);
@@ -54,23 +62,39 @@ namespace InteractiveSurfaceDetectionSoftware
 
         private void SendData(byte[] data)
         {
-            // Queued messages are sent only from the DoneSending callback, after a send completes.
-            if(sending || !_RemoteController.Connected)
+            // One send is pending at a time. Queued messages are sent once the connection is made,
+            // then from the DoneSending callback, after each send completes.
+            lock (MessageQueue)
             {
-                MessageQueue.Enqueue(data);
-            }
-            else
-            {
-                _RemoteController.Client.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(DoneSending), _RemoteController);
+                if(sending || !_RemoteController.Connected)
+                {
+                    MessageQueue.Enqueue(data);
+                }
+                else
+                {
+                    sending = true;
+                    _RemoteController.Client.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(DoneSending), _RemoteController);
+                }
             }
         }
 
         private void DoneSending(IAsyncResult result)
         {
-            sending = false;
-            if(MessageQueue.Count > 0)
+            try
             {
-                SendData(MessageQueue.Dequeue());
+                _RemoteController.Client.EndSend(result);
+            }
+            catch (SocketException)
+            {
+                // A failed send leaves the client unconnected, so later messages are queued.
+            }
+            lock (MessageQueue)
+            {
+                sending = false;
+                if(MessageQueue.Count > 0)
+                {
+                    SendData(MessageQueue.Dequeue());
+                }
             }
         }
 
@@ -230,9 +254,18 @@ namespace InteractiveSurfaceDetectionSoftware
         private void RecieveMessage(IAsyncResult result)
         {
             AsyncSocketStateContainer state = (AsyncSocketStateContainer)result.AsyncState;
-            int bytesRead = _RemoteController.Client.EndReceive(result);
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = _RemoteController.Client.EndReceive(result);
+            }
+            catch (SocketException)
+            {
+                // A reset connection is taken as a closed one.
+            }
 
-            // A zero-byte read skips handling, but the receive is still re-armed below.
+            // A zero-byte read, from a closed connection, skips handling, and no receive is
+            // re-armed below.
             if(bytesRead > 0)
             {
 
@@ -331,6 +364,8 @@ namespace InteractiveSurfaceDetectionSoftware
                         break;
                 }
             }
+
+            if (bytesRead == 0) return;
 
             // A fresh buffer is used for each receive, so the handler never reads bytes that a
             // later read overwrote.

@@ -85,6 +85,28 @@ namespace InteractiveSurfaceDetectionSoftware
         }
 
         /// <summary>
+        /// Closes the control GUI's end of the connection, with a reset where reset is set.
+        /// </summary>
+        public void CloseGui(bool reset)
+        {
+            if (reset) _Gui.LingerState = new LingerOption(true, 0);
+            _Gui.Close();
+        }
+
+        /// <summary>
+        /// The processor time the program has used so far, from Linux's /proc (Mono gives none for
+        /// another process): its user and system time, in hundredths of a second.
+        /// </summary>
+        public TimeSpan ProcessorTime
+        {
+            get
+            {
+                string[] fields = File.ReadAllText("/proc/" + _Process.Id + "/stat").Split(')').Last().Split(' ');
+                return TimeSpan.FromMilliseconds((long.Parse(fields[12]) + long.Parse(fields[13])) * 10);
+            }
+        }
+
+        /// <summary>
         /// Waits for the control GUI to receive these bytes after what earlier waits found.
         /// </summary>
         public bool WaitForGui(params byte[] expected)

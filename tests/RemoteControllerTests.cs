@@ -75,5 +75,25 @@ namespace InteractiveSurfaceDetectionSoftware
                 }
             }
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void The_program_goes_on_idle_when_the_control_gui_closes_or_resets_its_connection(bool reset)
+        {
+            using (ProgramRun program = new ProgramRun())
+            {
+                program.Start(null);
+                Assert.True(program.WaitForGui(0x01));
+
+                program.CloseGui(reset);
+                Thread.Sleep(1000);
+                Assert.False(program.HasExited);
+                TimeSpan used = program.ProcessorTime;
+                Thread.Sleep(2000);
+
+                Assert.True(program.ProcessorTime - used < TimeSpan.FromSeconds(1));
+            }
+        }
     }
 }
