@@ -62,6 +62,12 @@ namespace InteractiveSurfaceDetectionSoftware
 
             lock(_Clients)
             {
+                // Clients whose connection has failed are closed and dropped.
+                foreach (TcpClient client in _Clients.Where(client => !client.Connected).ToList())
+                {
+                    client.Close();
+                    _Clients.Remove(client);
+                }
                 foreach(TcpClient client in _Clients)
                 {
                     if (client.Connected && _SendDone)
@@ -128,6 +134,14 @@ namespace InteractiveSurfaceDetectionSoftware
         }
         static void SendCallback(IAsyncResult ar)
         {
+            try
+            {
+                ((TcpClient)ar.AsyncState).Client.EndSend(ar);
+            }
+            catch (Exception)
+            {
+                // A failed send leaves the client unconnected, so the next update drops it.
+            }
             _SendDone = true;
         }
 
