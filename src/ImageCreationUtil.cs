@@ -69,22 +69,21 @@ namespace InteractiveSurfaceDetectionSoftware
                 //Calculate memory position of the pixel
                 int memPos = (y * depth);
                 // Set cells are painted white and clear cells black.
-                byte color;
                 // The flat pixel index y is split into a column (y % w) and a row (y / w). With w
                 // = 512, pixel 1030 reads data[6, 2].
                 if (data[y % w, y / w])
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 255;
-                    buffer[memPos++] = color = 255;
-                    buffer[memPos] = color = 255;
+                    buffer[memPos++] = 255;
+                    buffer[memPos++] = 255;
+                    buffer[memPos] = 255;
                 }
                 else
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 0;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
             }
 
@@ -137,26 +136,24 @@ namespace InteractiveSurfaceDetectionSoftware
             //Copy data from image to buffer
             Marshal.Copy(bitmapData.Scan0, buffer, 0, buffer.Length);
 
-            int w = data.GetLength(0);
             //Start iteration through the depth data rows
             for (int y = 0; y < data.Length; y++)
             {
                 //Calculate memory position of the pixel
                 int memPos = (y * depth);
-                byte color;
                 // Values beyond ±350 are painted solid red (below -350) or solid blue (above 350).
                 if (data[y] < -350)
                 {
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                     buffer[memPos + 1] = 255;
 
                 }
                 else if (data[y] > 350)
                 {
                     //Write color value to the buffer
-                    buffer[memPos] = color = 255;
-                    buffer[memPos + 1] = color = 0;
+                    buffer[memPos] = 255;
+                    buffer[memPos + 1] = 0;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] == 0)
@@ -168,91 +165,91 @@ namespace InteractiveSurfaceDetectionSoftware
                 else if (data[y] > 300)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 45;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 45;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 250)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 80;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 80;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 200)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 115;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 115;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 150)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 150;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 150;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 100)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 185;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 185;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 50)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 220;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 220;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > 0)
                 {
                     //Write color value to the buffer
-                    buffer[memPos++] = color = 255;
-                    buffer[memPos++] = color = 0;
-                    buffer[memPos] = color = 0;
+                    buffer[memPos++] = 255;
+                    buffer[memPos++] = 0;
+                    buffer[memPos] = 0;
                 }
                 else if (data[y] > -50)
                 {
-                    buffer[memPos] = color = 255;
+                    buffer[memPos] = 255;
                     buffer[memPos + 1] = 255;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -100)
                 {
-                    buffer[memPos] = color = 220;
+                    buffer[memPos] = 220;
                     buffer[memPos + 1] = 220;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -150)
                 {
-                    buffer[memPos] = color = 185;
+                    buffer[memPos] = 185;
                     buffer[memPos + 1] = 185;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -200)
                 {
-                    buffer[memPos] = color = 150;
+                    buffer[memPos] = 150;
                     buffer[memPos + 1] = 150;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -250)
                 {
-                    buffer[memPos] = color = 115;
+                    buffer[memPos] = 115;
                     buffer[memPos + 1] = 115;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -300)
                 {
-                    buffer[memPos] = color = 80;
+                    buffer[memPos] = 80;
                     buffer[memPos + 1] = 80;
                     buffer[memPos + 2] = 0;
                 }
                 else if (data[y] > -350)
                 {
-                    buffer[memPos] = color = 45;
+                    buffer[memPos] = 45;
                     buffer[memPos + 1] = 45;
                     buffer[memPos + 2] = 0;
                 }
