@@ -203,7 +203,7 @@ namespace InteractiveSurfaceDetectionSoftware
                         // The cast reinterprets the `short[]` as `ushort[]`. The handler gets a
                         // copy, because the next depth frame overwrites this buffer in place.
                         depthFrame.CopyData(ref _DepthBuffer);
-                        ushort[] depth = (ushort[])(Array)_DepthBuffer.Clone();
+                        ushort[] depth = (ushort[])_DepthBuffer.Clone();
                         // A new frame is dropped while the controller is still processing the
                         // previous one.
                         if(!InteractiveSurfaceController.Instance.IsProcessingFrame())
@@ -238,7 +238,7 @@ namespace InteractiveSurfaceDetectionSoftware
                             // bitmap is locked or in use elsewhere.
                             Bitmap clone = (Bitmap)image.Clone();
                             InteractiveSurfaceController.MainThread.BeginInvoke(
-                                System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnNewColourFrame((Bitmap)clone)));
+                                System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnNewColourFrame(clone)));
                         }
                         catch (InvalidOperationException ex)
                         {

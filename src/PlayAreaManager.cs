@@ -290,14 +290,14 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 int xRange = _CornersInDepth[1].X - centerX - yDisp;
 
-                float leftPixels = ((float)frameWidth / (float)2) / xRange;
+                float leftPixels = ((float)frameWidth / 2) / xRange;
                 newPos.X = (int)((location.X - centerX) * leftPixels + (centerX - origionX));
             }
             else
             {
                 int xRange = _CornersInDepth[0].X - origionX + yDisp;
 
-                float rightPixels = ((float)frameWidth / (float)2) / ((float)frameWidth/(float)2 - (float)xRange);
+                float rightPixels = ((float)frameWidth / 2) / ((float)frameWidth/2 - (float)xRange);
 
                 newPos.X = (int)((location.X - (xRange + origionX)) * rightPixels);
             }
@@ -313,13 +313,13 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 float percentage = (float)newPos.Y / (float)Settings.DEPTHFRAMEHEIGHT;
 
-                newPos.Y += (int)((float)percentage * Settings.HIGHTOFFSET);
+                newPos.Y += (int)(percentage * Settings.HIGHTOFFSET);
             }
             else
             {
                 float percentage = 1 - ((float)newPos.Y / (float)Settings.DEPTHFRAMEHEIGHT);
 
-                newPos.Y -= (int)((float)percentage * Settings.HIGHTOFFSET);
+                newPos.Y -= (int)(percentage * Settings.HIGHTOFFSET);
             }
 
             return newPos;

@@ -222,29 +222,29 @@ namespace InteractiveSurfaceDetectionSoftware
         public void SendAppMode()
         {
             var bytes = new List<byte>();
-            bytes.Add((byte)0x05);
+            bytes.Add(0x05);
 
             // The mode codes 0x01 to 0x05 match the ones accepted by message 0x0c.
             switch(InteractiveSurfaceController.Instance.AppState)
             {
                 case ApplicationState.MAIN:
-                    bytes.Add((byte)0x01);
+                    bytes.Add(0x01);
                     break;
 
                 case ApplicationState.DEBUG_DETECT:
-                    bytes.Add((byte)0x02);
+                    bytes.Add(0x02);
                     break;
 
                 case ApplicationState.DEBUG_DEPTH:
-                    bytes.Add((byte)0x03);
+                    bytes.Add(0x03);
                     break;
 
                 case ApplicationState.DEBUG_BLOB:
-                    bytes.Add((byte)0x04);
+                    bytes.Add(0x04);
                     break;
 
                 case ApplicationState.CALLIBRATE:
-                    bytes.Add((byte)0x05);
+                    bytes.Add(0x05);
                     break;
             }
 

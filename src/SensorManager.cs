@@ -443,7 +443,7 @@ namespace InteractiveSurfaceDetectionSoftware
             }
 
             //LOGIC RECALIBRATION
-            if ((float) potentialHit > _tempDepthBuffer.Length*Settings.RECALLTHRESHOLD)
+            if (potentialHit > _tempDepthBuffer.Length*Settings.RECALLTHRESHOLD)
             {
                 ClearBaseDepth();
             }
