@@ -240,7 +240,7 @@ namespace InteractiveSurfaceDetectionSoftware
                             InteractiveSurfaceController.MainThread.BeginInvoke(
                                 System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnNewColourFrame(clone)));
                         }
-                        catch (InvalidOperationException ex)
+                        catch (InvalidOperationException)
                         {
                             InteractiveSurfaceController.Instance.SendFeedback("Img frame was in use, did you resize the window?", MessageTypes.WARNING);
                         }

@@ -328,8 +328,7 @@ namespace InteractiveSurfaceDetectionSoftware
                 InteractiveSurfaceController.Instance.DepthFrameProcessed(new List<Blob>());
                 return;
             }
-            List<Blob> temp = (List<Blob>)e.Result;
-            InteractiveSurfaceController.Instance.DepthFrameProcessed(temp);
+            InteractiveSurfaceController.Instance.DepthFrameProcessed((List<Blob>)e.Result);
         }
 
         /// <summary>
@@ -404,17 +403,14 @@ namespace InteractiveSurfaceDetectionSoftware
         {
             List<Pixel> _Pixels = new List<Pixel>();
 
-            Pixel[,] depthMap = _DetectionImage;
+            int w = _DetectionImage.GetUpperBound(0);
+            int h = _DetectionImage.GetUpperBound(1);
 
-
-            int w = depthMap.GetUpperBound(0);
-            int h = depthMap.GetUpperBound(1);
-
-            for (int x = depthMap.GetLowerBound(0); x <= w; x++)
+            for (int x = _DetectionImage.GetLowerBound(0); x <= w; x++)
             {
-                for (int y = depthMap.GetLowerBound(1); y <= h; y++)
+                for (int y = _DetectionImage.GetLowerBound(1); y <= h; y++)
                 {
-                    Pixel p = depthMap[x, y];
+                    Pixel p = _DetectionImage[x, y];
                     if (p.Detection)
                     {
                         _Pixels.Add(p);

@@ -58,12 +58,9 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 XmlPersister.Load(string.Empty, "PlayArea", ref data);
             }
-            catch(Exception ex)
+            catch(Exception)
             {
-                string currentPath = AppDomain.CurrentDomain.BaseDirectory;
-                string delPath = currentPath + System.IO.Path.DirectorySeparatorChar + "PlayArea.xml";
-
-                System.IO.File.Delete(delPath);
+                System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + System.IO.Path.DirectorySeparatorChar + "PlayArea.xml");
                 data = null;
             }
 
@@ -102,7 +99,7 @@ namespace InteractiveSurfaceDetectionSoftware
             // and bounds Y of 100..300, xFactor = 2.
             float xFactor = (float)Settings.DEPTHFRAMEHEIGHT / (yHigh - yLow);
 
-            float phi, l;
+            float phi;
 
             //Side Factor is positive when in order to get to the top corner in the depth frame you travel to the right on the camera 
             if (_SideFactor > 0)
@@ -125,13 +122,11 @@ namespace InteractiveSurfaceDetectionSoftware
                 phi = 100;
             }
 
-            l = xFactor;
-
             // Rows at the top bound are scaled by _BaseYFactor. _YfactorToAdd grows the factor
-            // linearly so that rows at the bottom bound are scaled by exactly l.
-            _BaseYFactor = phi/100*l;
+            // linearly so that rows at the bottom bound are scaled by exactly xFactor.
+            _BaseYFactor = phi/100*xFactor;
 
-            _YfactorToAdd = (l - _BaseYFactor) / (yHigh - yLow);
+            _YfactorToAdd = (xFactor - _BaseYFactor) / (yHigh - yLow);
 
 
             _Callibrated = true;
@@ -251,10 +246,7 @@ namespace InteractiveSurfaceDetectionSoftware
             _CornersInDepth = new Point[4];
             _OuterBounds = new Point[2];
 
-            string currentPath = AppDomain.CurrentDomain.BaseDirectory;
-            string delPath = currentPath + System.IO.Path.DirectorySeparatorChar + "PlayArea.xml";
-
-            System.IO.File.Delete(delPath);
+            System.IO.File.Delete(AppDomain.CurrentDomain.BaseDirectory + System.IO.Path.DirectorySeparatorChar + "PlayArea.xml");
         }
 
         /* Function to map a point from the depth camera space to the RGB camera space utilising the callibrated playarea, converting from the play area itself to the general image size
@@ -302,8 +294,8 @@ namespace InteractiveSurfaceDetectionSoftware
                 newPos.X = (int)((location.X - (xRange + origionX)) * rightPixels);
             }
 
-            // The Y factor grows down the rows, from _BaseYFactor at the top bound to l at the
-            // bottom bound.
+            // The Y factor grows down the rows, from _BaseYFactor at the top bound to Callibrate's
+            // xFactor at the bottom bound.
             float yFactor = _BaseYFactor + _YfactorToAdd * (location.Y - _OuterBounds[0].Y);
 
             newPos.Y = ((int)Math.Round(((float)(location.Y) - _OuterBounds[0].Y) * yFactor));

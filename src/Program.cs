@@ -15,8 +15,7 @@ namespace InteractiveSurfaceDetectionSoftware
 
             // Instance builds the controller and its sensor. Start then blocks in the WinForms
             // loop until the view closes.
-            InteractiveSurfaceController AppController = InteractiveSurfaceController.Instance;
-            AppController.Start();
+            InteractiveSurfaceController.Instance.Start();
         }
     }
 }

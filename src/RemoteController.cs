@@ -48,7 +48,7 @@ namespace InteractiveSurfaceDetectionSoftware
                 AsyncSocketStateContainer remoteState = new AsyncSocketStateContainer();
                 _RemoteController.Client.BeginReceive(remoteState.Buffer, 0, remoteState.Buffer.Length, SocketFlags.None, RecieveMessage, remoteState);
             }
-            catch(SocketException ex)
+            catch(SocketException)
             {
 
             }
@@ -374,7 +374,7 @@ namespace InteractiveSurfaceDetectionSoftware
             {
                 _RemoteController.Client.BeginReceive(newState.Buffer, 0, newState.Buffer.Length, SocketFlags.None, RecieveMessage, newState);
             }
-            catch(SocketException ex)
+            catch(SocketException)
             {
 
             }
