@@ -175,14 +175,14 @@ namespace InteractiveSurfaceDetectionSoftware
                 // inside the array.
                 if (p.X != 0 && p.X != (imageWidth - 1) && p.Y != 0 && p.Y != (imageHeight - 1))
                 {
-                    Pixel temp = _DetectionImage[p.X - 1, p.Y];
+                    Pixel neighbour = _DetectionImage[p.X - 1, p.Y];
 
-                    if (temp.Detection)
+                    if (neighbour.Detection)
                     {
-                        if (temp.blobImIn == null)
+                        if (neighbour.blobImIn == null)
                         {
-                            b.Pixels.Add(temp);
-                            temp.blobImIn = b;
+                            b.Pixels.Add(neighbour);
+                            neighbour.blobImIn = b;
                         }
                         else
                         {
@@ -191,22 +191,22 @@ namespace InteractiveSurfaceDetectionSoftware
                             p.blobImIn = b;
                         }
                     }
-                    temp = _DetectionImage[p.X, p.Y - 1];
-                    if (temp.Detection)
+                    neighbour = _DetectionImage[p.X, p.Y - 1];
+                    if (neighbour.Detection)
                     {
-                        if (temp.blobImIn == null)
+                        if (neighbour.blobImIn == null)
                         {
-                            b.Pixels.Add(temp);
-                            temp.blobImIn = b;
-                            pixelQue.Remove(temp);
+                            b.Pixels.Add(neighbour);
+                            neighbour.blobImIn = b;
+                            pixelQue.Remove(neighbour);
                         }
-                        else if (temp.blobImIn != b)
+                        else if (neighbour.blobImIn != b)
                         {
                             // Pixels are re-pointed before the union so that every member's
                             // `blobImIn` names the surviving blob.
                             Blob b_old = b;
                             _Blobs.Remove(b);
-                            b = temp.blobImIn;
+                            b = neighbour.blobImIn;
                             foreach (Pixel pixel in b_old.Pixels)
                             {
                                 pixel.blobImIn = b;
@@ -215,20 +215,20 @@ namespace InteractiveSurfaceDetectionSoftware
 
                         }
                     }
-                    temp = _DetectionImage[p.X + 1, p.Y];
-                    if (temp.Detection)
+                    neighbour = _DetectionImage[p.X + 1, p.Y];
+                    if (neighbour.Detection)
                     {
-                        if (temp.blobImIn == null)
+                        if (neighbour.blobImIn == null)
                         {
-                            b.Pixels.Add(temp);
-                            temp.blobImIn = b;
-                            pixelQue.Remove(temp);
+                            b.Pixels.Add(neighbour);
+                            neighbour.blobImIn = b;
+                            pixelQue.Remove(neighbour);
                         }
-                        else if (temp.blobImIn != b)
+                        else if (neighbour.blobImIn != b)
                         {
                             Blob b_old = b;
                             _Blobs.Remove(b);
-                            b = temp.blobImIn;
+                            b = neighbour.blobImIn;
                             foreach (Pixel pixel in b_old.Pixels)
                             {
                                 pixel.blobImIn = b;
@@ -237,20 +237,20 @@ namespace InteractiveSurfaceDetectionSoftware
 
                         }
                     }
-                    temp = _DetectionImage[p.X, p.Y + 1];
-                    if (temp.Detection)
+                    neighbour = _DetectionImage[p.X, p.Y + 1];
+                    if (neighbour.Detection)
                     {
-                        if (temp.blobImIn == null)
+                        if (neighbour.blobImIn == null)
                         {
-                            b.Pixels.Add(temp);
-                            temp.blobImIn = b;
-                            pixelQue.Remove(temp);
+                            b.Pixels.Add(neighbour);
+                            neighbour.blobImIn = b;
+                            pixelQue.Remove(neighbour);
                         }
-                        else if(temp.blobImIn != b)
+                        else if(neighbour.blobImIn != b)
                         {
                             Blob b_old = b;
                             _Blobs.Remove(b);
-                            b = temp.blobImIn;
+                            b = neighbour.blobImIn;
                             foreach (Pixel pixel in b_old.Pixels)
                             {
                                 pixel.blobImIn = b;
@@ -401,7 +401,7 @@ namespace InteractiveSurfaceDetectionSoftware
         /// </summary>
         private List<Pixel> ExtractPixels(bool[,] depthData)
         {
-            List<Pixel> _Pixels = new List<Pixel>();
+            List<Pixel> pixels = new List<Pixel>();
 
             int w = _DetectionImage.GetUpperBound(0);
             int h = _DetectionImage.GetUpperBound(1);
@@ -413,12 +413,12 @@ namespace InteractiveSurfaceDetectionSoftware
                     Pixel p = _DetectionImage[x, y];
                     if (p.Detection)
                     {
-                        _Pixels.Add(p);
+                        pixels.Add(p);
                     }
                 }
             }
 
-            return _Pixels;
+            return pixels;
         }
 
         private bool IsProcessed(Pixel p)

@@ -290,8 +290,8 @@ namespace InteractiveSurfaceDetectionSoftware
         /// <summary>
         /// A bool map shows the detected objects.
         /// </summary>
-        /// <param name="_tempDepthBuffer"></param>
-        private bool[,] ProcessDepthFrame(ushort[] _tempDepthBuffer)
+        /// <param name="depth"></param>
+        private bool[,] ProcessDepthFrame(ushort[] depth)
         {
             // Indexed [x, y]. A pixel stays false unless it counts as a contact.
             bool[,] processedBuffer = new bool[Settings.DEPTHFRAMEWIDTH, Settings.DEPTHFRAMEHEIGHT];
@@ -315,12 +315,12 @@ namespace InteractiveSurfaceDetectionSoftware
 
                     int totalPixels = 0;
                     uint potentialHit = 0;
-                    for (int I = 0; I < _tempDepthBuffer.Length; I++)
+                    for (int I = 0; I < depth.Length; I++)
                     {
                         //check if the value is CONCRATE 0!=0!
-                        if (_tempDepthBuffer[I] > 0)
+                        if (depth[I] > 0)
                         {
-                            diff = baseDepth[I] - _tempDepthBuffer[I];
+                            diff = baseDepth[I] - depth[I];
                             // The tolerance grows with the square of the baseline distance. With
                             // NoiseThreshold 27, the divisor is 2700. A baseline of 2000 gives
                             // (2000/2700/100)×2000+1 ≈ 15.8 mm.
@@ -380,18 +380,18 @@ namespace InteractiveSurfaceDetectionSoftware
                         }
                     }
 
-                    if (totalPixels == 0) totalPixels = _tempDepthBuffer.Length;
+                    if (totalPixels == 0) totalPixels = depth.Length;
                 }
             }
             catch (ArgumentNullException) { }
             
             return processedBuffer;
         }
-        private Bitmap CreateColourVersion(ushort[] _tempDepthBuffer)
+        private Bitmap CreateColourVersion(ushort[] depth)
         {
             // Signed so the image can show both closer and farther pixels. The short cast wraps
             // differences beyond ±32767.
-            short[] basedDepthBuffer = new short[_tempDepthBuffer.Length];
+            short[] basedDepthBuffer = new short[depth.Length];
             
             short diff;
             bool callibrated = PlayAreaManager.IsCallibrated();
@@ -406,9 +406,9 @@ namespace InteractiveSurfaceDetectionSoftware
             // reach the loop.
             ushort[] baseDepth = _BaseDepth;
 
-            for (int I = 0; I < _tempDepthBuffer.Length; I++)
+            for (int I = 0; I < depth.Length; I++)
             {
-                diff = (short)(baseDepth[I] - _tempDepthBuffer[I]);
+                diff = (short)(baseDepth[I] - depth[I]);
 
                 //to create a much clearer image we remove some noise.
                 adaptiveBrush =
@@ -443,7 +443,7 @@ namespace InteractiveSurfaceDetectionSoftware
             }
 
             //LOGIC RECALIBRATION
-            if (potentialHit > _tempDepthBuffer.Length*Settings.RECALLTHRESHOLD)
+            if (potentialHit > depth.Length*Settings.RECALLTHRESHOLD)
             {
                 ClearBaseDepth();
             }
