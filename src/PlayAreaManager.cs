@@ -190,7 +190,7 @@ namespace InteractiveSurfaceDetectionSoftware
             //Map each of the recieved corner points to the depth camera corner points
             for (int x = 0; x < 4; x++)
             {
-                Point MappedPoint = _Map.MapToDepth(new Point(_CornersInImage[x].X, _CornersInImage[x].Y));
+                Point MappedPoint = _Map.MapToDepth(_CornersInImage[x]);
 
                 // A (0,0) minimum is treated as unset. The array is new here, so the first mapped
                 // corner seeds both the minimum and the maximum.
